@@ -35,12 +35,12 @@ namespace MFInstallUtility
                             try
                             {
                                 // getHWKeyList returns null when the PCI key can't be read; the
-                                // foreach then throws and the catch leaves SubSysID unwritten.
+                                // loop then throws and the catch leaves SubSysID unwritten.
                                 HWKeys = getHWKeyList();
 
-                                foreach (string item in HWKeys)
+                                foreach (string item in HWKeys.Select(key => key.ToUpperInvariant()))
                                 {
-                                    // PCI enum keys look like
+                                    // PCI enum keys, upper-cased as Windows names them, look like
                                     // VEN_xxxx&DEV_xxxx&SUBSYS_ssssvvvv&REV_xx, so "SUBSYS_"
                                     // starts at index 18, the 8-digit subsystem ID at 25, and its
                                     // vendor half at 29. A key shorter than 33 characters makes

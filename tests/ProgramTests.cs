@@ -11,8 +11,10 @@ namespace MFInstallUtility.Tests
     // turn.
     public class ProgramTests
     {
+        const string PciPath = @"SYSTEM\CurrentControlSet\Enum\PCI";
         static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
         static readonly string Root = Path.Combine(Bin, "run");
+        static readonly string Ini = Path.Combine(Bin, "MFSubSysID.ini");
 
         static ProgramTests()
         {
@@ -35,6 +37,35 @@ namespace MFInstallUtility.Tests
                 exe.WaitForExit();
                 Assert.Equal(0, exe.ExitCode);
             }
+        }
+
+        static string ExpectedOs()
+        {
+            Version version = Environment.OSVersion.Version;
+            return version.Major == 6 && version.Minor >= 1 ? "Windows 7" : "ETC";
+        }
+
+        [Fact]
+        public void SubSysIdWritesTheFirstSubsystemOfVendor1854AndTheOs()
+        {
+            using (RegistryKey pci = Registry.LocalMachine.CreateSubKey(PciPath))
+            {
+                pci.CreateSubKey("VEN_8086&DEV_1234&SUBSYS_00011028&REV_01").Close();
+                pci.CreateSubKey("VEN_1854&DEV_0001&SUBSYS_00018086&REV_01").Close();
+                pci.CreateSubKey("VEN_8086&DEV_0002&SUBSYS_178E1854&REV_02").Close();
+            }
+            File.Delete(Ini);
+            Run("subsysid");
+            Assert.Equal(new[] { "[SYSTEM INFO]", "SubSysID=178E1854", "OS=" + ExpectedOs() }, File.ReadAllLines(Ini));
+        }
+
+        [Fact]
+        public void SubSysIdWithoutPciKeysStillWritesTheOs()
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(PciPath, false);
+            File.Delete(Ini);
+            Run("subsysid");
+            Assert.Equal(new[] { "[SYSTEM INFO]", "OS=" + ExpectedOs() }, File.ReadAllLines(Ini));
         }
 
         // A copy of sleep under a name no other process has (15 characters, the most a Linux
