@@ -233,7 +233,7 @@ namespace MFInstallUtility
                     {
                         // Only S-1-5-21- SIDs are user accounts; system profiles such as
                         // LocalSystem are skipped.
-                        if (item.Contains("S-1-5-21-"))
+                        if (item.ToUpperInvariant().Contains("S-1-5-21-"))
                         {
                             regobj2 = regobj.OpenSubKey(item);
                             if (regobj2 != null)

@@ -12,6 +12,9 @@ namespace MFInstallUtility.Tests
     public class ProgramTests
     {
         const string PciPath = @"SYSTEM\CurrentControlSet\Enum\PCI";
+        const string ProfileListPath = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList";
+        const string LgePath = @".DEFAULT\Software\LGE";
+        const string Product = "SELSALIO Media FUNtasia";
         static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
         static readonly string Root = Path.Combine(Bin, "run");
         static readonly string Ini = Path.Combine(Bin, "MFSubSysID.ini");
@@ -66,6 +69,61 @@ namespace MFInstallUtility.Tests
             File.Delete(Ini);
             Run("subsysid");
             Assert.Equal(new[] { "[SYSTEM INFO]", "OS=" + ExpectedOs() }, File.ReadAllLines(Ini));
+        }
+
+        // Fills PARENT\SELSALIO Software\SELSALIO Media FUNtasia with a nested folder and a
+        // read-only file, and returns the SELSALIO Software folder.
+        static string Install(string parent)
+        {
+            string software = Path.Combine(parent, "SELSALIO Software");
+            string product = Path.Combine(software, Product);
+            Directory.CreateDirectory(Path.Combine(product, "data"));
+            File.WriteAllText(Path.Combine(product, "data", "file"), "");
+            File.WriteAllText(Path.Combine(product, "read-only"), "");
+            File.SetAttributes(Path.Combine(product, "read-only"), FileAttributes.ReadOnly);
+            return software;
+        }
+
+        static void AddProfile(RegistryKey profiles, string sid, string folder)
+        {
+            using (RegistryKey profile = profiles.CreateSubKey(sid))
+                profile.SetValue("ProfileImagePath", folder);
+        }
+
+        [Fact]
+        public void UninstallRemovesTheEmptyLgeKeyAndTheProductFolders()
+        {
+            Registry.Users.CreateSubKey(LgePath).Close();
+            string user = Path.Combine(Root, "user"), system = Path.Combine(Root, "system");
+            using (RegistryKey profiles = Registry.LocalMachine.CreateSubKey(ProfileListPath))
+            {
+                AddProfile(profiles, "S-1-5-21-1004336348-1177238915-682003330-1001", user);
+                AddProfile(profiles, "S-1-5-18", system);
+            }
+            string userSoftware = Install(Path.Combine(user, "AppData", "Local"));
+            Directory.CreateDirectory(Path.Combine(userSoftware, "Other"));
+            string systemSoftware = Install(Path.Combine(system, "AppData", "Local"));
+            string xdgSoftware = Install(Path.Combine(Root, "xdg"));
+
+            Run("uninstall");
+
+            using (RegistryKey lge = Registry.Users.OpenSubKey(LgePath))
+                Assert.Null(lge);
+            Assert.False(Directory.Exists(Path.Combine(userSoftware, Product)));
+            Assert.True(Directory.Exists(Path.Combine(userSoftware, "Other")));
+            Assert.False(Directory.Exists(xdgSoftware));
+            Assert.True(File.Exists(Path.Combine(systemSoftware, Product, "data", "file")));
+        }
+
+        [Fact]
+        public void UninstallKeepsAnLgeKeyThatHoldsAValue()
+        {
+            using (RegistryKey lge = Registry.Users.CreateSubKey(LgePath))
+                lge.SetValue("Kept", "yes");
+            Run("uninstall");
+            using (RegistryKey lge = Registry.Users.OpenSubKey(LgePath))
+                Assert.Equal("yes", lge?.GetValue("Kept"));
+            Registry.Users.DeleteSubKeyTree(LgePath);
         }
 
         // A copy of sleep under a name no other process has (15 characters, the most a Linux
