@@ -120,7 +120,10 @@ namespace MFInstallUtility
                                             // Only the product folder is removed recursively; its
                                             // parent is deleted afterwards only if nothing else
                                             // remains in it.
-                                            subDirDelete(dir + @"\SELSALIO Media FUNtasia");
+                                            if (Directory.Exists(dir + @"\SELSALIO Media FUNtasia"))
+                                            {
+                                                subDirDelete(dir + @"\SELSALIO Media FUNtasia");
+                                            }
                                             if (Directory.Exists(dir) && Directory.GetFiles(dir).Length == 0 && Directory.GetDirectories(dir).Length == 0)
                                             {
                                                 Directory.Delete(dir);

@@ -94,16 +94,20 @@ namespace MFInstallUtility.Tests
         public void UninstallRemovesTheEmptyLgeKeyAndTheProductFolders()
         {
             Registry.Users.CreateSubKey(LgePath).Close();
-            string user = Path.Combine(Root, "user"), system = Path.Combine(Root, "system");
+            string user = Path.Combine(Root, "user"), system = Path.Combine(Root, "system"), emptied = Path.Combine(Root, "emptied");
             using (RegistryKey profiles = Registry.LocalMachine.CreateSubKey(ProfileListPath))
             {
                 AddProfile(profiles, "S-1-5-21-1004336348-1177238915-682003330-1001", user);
+                AddProfile(profiles, "S-1-5-21-1004336348-1177238915-682003330-1002", emptied);
                 AddProfile(profiles, "S-1-5-18", system);
             }
             string userSoftware = Install(Path.Combine(user, "AppData", "Local"));
             Directory.CreateDirectory(Path.Combine(userSoftware, "Other"));
             string systemSoftware = Install(Path.Combine(system, "AppData", "Local"));
             string xdgSoftware = Install(Path.Combine(Root, "xdg"));
+            // The product folder is already gone here; its empty parent still goes.
+            string emptiedSoftware = Path.Combine(emptied, "AppData", "Local", "SELSALIO Software");
+            Directory.CreateDirectory(emptiedSoftware);
 
             Run("uninstall");
 
@@ -112,6 +116,7 @@ namespace MFInstallUtility.Tests
             Assert.False(Directory.Exists(Path.Combine(userSoftware, Product)));
             Assert.True(Directory.Exists(Path.Combine(userSoftware, "Other")));
             Assert.False(Directory.Exists(xdgSoftware));
+            Assert.False(Directory.Exists(emptiedSoftware));
             Assert.True(File.Exists(Path.Combine(systemSoftware, Product, "data", "file")));
         }
 
