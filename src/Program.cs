@@ -144,7 +144,7 @@ namespace MFInstallUtility
                                 if (arg.Length >= 2)
                                 {
                                     // The name is matched without the ".exe" extension.
-                                    Process[] proc = Process.GetProcessesByName(arg[1].ToString());
+                                    Process[] proc = Process.GetProcessesByName(arg[1]);
                                     if (proc.Length > 0)
                                     {
                                         for (int i = 0; i < proc.Length; i++)
